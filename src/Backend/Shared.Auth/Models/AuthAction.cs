@@ -1,0 +1,9 @@
+namespace SharedAuth.Models;
+
+public enum AuthAction
+{
+    Read,
+    Write,
+    Delete,
+    Export
+}
