@@ -128,9 +128,11 @@ public class SharedAuthServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task ValidateSession_IsNullForRevokedExpiredAndBlockedUser()
+    public async Task ValidateSession_IsNullForRevokedExpiredOtherAppAndBlockedUser()
     {
         await UserAsync();
+        var other = new SharedAuthService(new AuthConfig { ConnectionString = _cs, AppCode = "JINA", BCryptWorkFactor = 4 });
+        var otherApp = (await other.LoginAsync(Email, Password)).Token!;
         var revoked = await TokenAsync();
         var expired = await TokenAsync();
         var blocked = await TokenAsync();
@@ -139,6 +141,7 @@ public class SharedAuthServiceTests : IDisposable
 
         Assert.Null(await _auth.ValidateSessionAsync(revoked));
         Assert.Null(await _auth.ValidateSessionAsync(expired));
+        Assert.Null(await _auth.ValidateSessionAsync(otherApp));
         Assert.NotNull(await _auth.ValidateSessionAsync(blocked));
         Exec("UPDATE dbo.Users SET IsBlocked = 1");
         Assert.Null(await _auth.ValidateSessionAsync(blocked));

@@ -72,7 +72,7 @@ public class SharedAuthService
     }
 
     /// <summary>
-    /// Validuje session token. Vraci AuthSession s navazanym uzivatelem, nebo null pri expired/revoked.
+    /// Validuje session token. Vraci AuthSession s navazanym uzivatelem, nebo null pri expired/revoked nebo session jine appky.
     /// </summary>
     public async Task<AuthSession?> ValidateSessionAsync(string token, bool touchActivity = true,
         CancellationToken ct = default)
@@ -87,8 +87,9 @@ SELECT s.Token, s.UserId, s.AppCode, s.IpAddress, s.UserAgent, s.CreatedAt, s.La
        u.SelectedCompanyId, u.SelectedYear, u.SelectedPohodaDatabase
 FROM dbo.Session s
 INNER JOIN dbo.Users u ON u.Id = s.UserId
-WHERE s.Token = @token", conn);
+WHERE s.Token = @token AND s.AppCode = @app", conn);
         cmd.Parameters.AddWithValue("@token", token);
+        cmd.Parameters.AddWithValue("@app", _cfg.AppCode);
 
         AuthSession? session = null;
         await using (var r = await cmd.ExecuteReaderAsync(ct))
