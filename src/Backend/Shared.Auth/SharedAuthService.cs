@@ -159,7 +159,7 @@ UPDATE dbo.Session
 SET IsRevoked = 1, RevokedAt = SYSUTCDATETIME(), RevokedReason = @r
 WHERE Token = @token AND IsRevoked = 0", conn);
         cmd.Parameters.AddWithValue("@token", token);
-        cmd.Parameters.AddWithValue("@r", (object?)reason ?? "logout");
+        cmd.Parameters.AddWithValue("@r", reason ?? "logout");
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
